@@ -206,7 +206,7 @@ namespace DinstantConsole
                             // indices are colour codes. In "$$1aXbY", 'a' uses 'X' and 'b' uses
                             // 'Y'.
                             for (int i = 3; i < aMessage.Length; i ++) {
-                                switch (i % 2) {
+                                switch ((i - 3) % 2) {
                                 case 0:
                                     characters.Add (aMessage [i]);
                                     break;

@@ -192,5 +192,21 @@ namespace DinstantConsole.Tests
                 program.Quit ();
             }
         }
+
+        [Fact]
+        public void ColourFramesDrawCharactersAndOtherTypesPrintPlainly ()
+        {
+            int port = RunningProgram.FreePort ();
+            using (var program = new RunningProgram (port))
+            using (var client = program.Connect (port)) {
+                RunningProgram.Send (client, "||0009$$1w\x1Ei\x1En\x1E||0007$$2text||0002$$");
+                string drawn = program.NextLine ();
+                Assert.DoesNotContain ("\x1E", drawn);
+                Assert.Contains ("win", drawn);
+                Assert.EndsWith ("text", drawn);
+                Assert.Equal ("$$", program.NextLine ());
+                program.Quit ();
+            }
+        }
     }
 }
