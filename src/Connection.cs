@@ -80,8 +80,10 @@ namespace DinstantConsole
                     IPEndPoint socketEndPoint = socket.RemoteEndPoint as IPEndPoint;
                     endPoint = string.Format("{0}/{1}", socketEndPoint.Address, socketEndPoint.Port);
 
-                    Console.ResetColor();
-                    Console.WriteLine ("Connected with " + endPoint);
+                    lock (writeLineLocker) {
+                        Console.ResetColor();
+                        Console.WriteLine ("Connected with " + endPoint);
+                    }
 
                     //start a receive request
                     StartReceive ();
@@ -136,8 +138,11 @@ namespace DinstantConsole
                     }
                 }
                 catch (Exception) {
-					Console.ResetColor();
-					Console.WriteLine ("Disconnected with " + endPoint);
+					lock (writeLineLocker) {
+						Console.ResetColor();
+						Console.WriteLine ("Disconnected with " + endPoint);
+					}
+					socket.Close ();
                 }
             }, null);
         }

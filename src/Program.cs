@@ -62,6 +62,9 @@ namespace DinstantConsole
                 // Stops the first connection. Stop then cascades through each child connection and
                 // the shared listener.
                 c.Stop ();
+                // Exits here rather than returning: Mono's shutdown after Main returns can abort a
+                // receive callback that is still running and crash.
+                Environment.Exit (0);
             } 
             catch (Exception e) {
                 Console.WriteLine ("Error..... " + e.StackTrace);

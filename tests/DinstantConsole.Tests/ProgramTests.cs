@@ -176,8 +176,12 @@ namespace DinstantConsole.Tests
             using (var program = new RunningProgram (port)) {
                 var client = program.Connect (port);
                 int clientPort = ((IPEndPoint)client.Client.LocalEndPoint).Port;
-                client.Close ();
+                client.Client.Shutdown (SocketShutdown.Send);
                 Assert.Equal ("Disconnected with 127.0.0.1/" + clientPort, program.NextLine ());
+                // The program closes its side too, so the sender reads the end of the stream.
+                client.Client.ReceiveTimeout = 5000;
+                Assert.Equal (0, client.Client.Receive (new byte[1]));
+                client.Close ();
                 program.Quit ();
             }
         }
