@@ -15,7 +15,7 @@ namespace DinstantConsole
         /// <summary>
         /// Guards creation of the single static listener that every instance shares.
         /// </summary>
-        private static Object lockerOn = new Object();
+        private static Object listenerLocker = new Object();
         /// <summary>
         /// Serialises console output, because colour state and cursor position are process-wide and
         /// receive callbacks run on pool threads.
@@ -42,7 +42,7 @@ namespace DinstantConsole
 
         public Connection ()
         {
-            lock (lockerOn) {
+            lock (listenerLocker) {
                 if (listener == null) {
                     //we only want 1 listener
                     listener = new TcpListener (IPAddress.Any, Port);
