@@ -121,7 +121,7 @@ namespace DinstantConsole
             // Buffer size only limits one read. Frames may span reads because the parser state
             // lives in fields.
             byte[] data = new byte[1000];
-            socket.BeginReceive (data, 0, 1000, SocketFlags.None,
+            socket.BeginReceive (data, 0, data.Length, SocketFlags.None,
             state => {
                 try {
                     int lenRecu = socket.EndReceive (state);
