@@ -56,8 +56,8 @@ namespace DinstantConsole
                 c.Start ();
 
                 // The body is empty on purpose. The loop header blocks on ReadLine until a line
-                // equal to "quit" arrives. The first pass runs without reading.
-                for (bool first = true; first; first = (Console.ReadLine () != "quit")) {
+                // equal to "quit" arrives.
+                while (Console.ReadLine () != "quit") {
                 }
                 // Stops the first connection. Stop then cascades through each child connection and
                 // the shared listener.
